@@ -17,7 +17,6 @@ namespace ArduinoBoard
         private readonly string boardPath;
         private readonly Process socat;
         private readonly SerialPort port;
-        private readonly Thread reader;
         private readonly TextWriter log;
 
         public ConcurrentDictionary<int, int> Digital { get; } = new ConcurrentDictionary<int, int>();
@@ -33,8 +32,7 @@ namespace ArduinoBoard
             this.portPath = portPath;
             this.log = log;
             boardPath = portPath + ".board";
-            socat = Process.Start(new ProcessStartInfo("socat",
-                $"pty,raw,echo=0,link={portPath} pty,raw,echo=0,link={boardPath}"));
+            socat = Process.Start("socat", $"pty,raw,echo=0,link={portPath} pty,raw,echo=0,link={boardPath}");
             var waited = Stopwatch.StartNew();
             while (!(File.Exists(portPath) && File.Exists(boardPath)))
             {
@@ -44,8 +42,7 @@ namespace ArduinoBoard
             }
             port = new SerialPort(boardPath, 9600, Parity.None, 8, StopBits.One) { NewLine = "\n" };
             port.Open();
-            reader = new Thread(Listen) { IsBackground = true };
-            reader.Start();
+            new Thread(Listen) { IsBackground = true }.Start();
         }
 
         private void Listen()
