@@ -66,11 +66,19 @@ namespace DAQUinoDigital
                 // Read results are cleared first, so stale highs are not reported after stopping.
                 item.Value = false;
             }
-            foreach (var item in DigitInput)
+            // A write fails when the board is gone; the callers go on to release the port.
+            try
             {
-                cmd = "<WriteDigital|" + (13 - cnt) + "|0>";
-                ArduinoSp.WriteLine(cmd);
-                cnt += 1;
+                foreach (var item in DigitInput)
+                {
+                    cmd = "<WriteDigital|" + (13 - cnt) + "|0>";
+                    ArduinoSp.WriteLine(cmd);
+                    cnt += 1;
+                }
+            }
+            catch (Exception)
+            {
+
             }
         }
 

@@ -105,19 +105,26 @@ namespace DAQUinoDigitAnalog
         /// </summary>
         public void StopPins()
         {
-            foreach (var digitInput in DigitInputs)
+            // A write fails when the board is gone; the sockets are still cleared below, and the
+            // callers go on to release the port.
+            try
             {
-                int Output = int.Parse(Regex.Match(digitInput.Label, @"\d+").Value);
-                cmd = "<WriteDigital|" + Output.ToString() + "|0>";
-                ArduinoSp.WriteLine(cmd);
-            }
+                foreach (var digitInput in DigitInputs)
+                {
+                    int Output = int.Parse(Regex.Match(digitInput.Label, @"\d+").Value);
+                    cmd = "<WriteDigital|" + Output.ToString() + "|0>";
+                    ArduinoSp.WriteLine(cmd);
+                }
 
-            foreach (var byteInput in ByteInputs)
-            {
-                int Output = int.Parse(Regex.Match(byteInput.Label, @"\d+").Value);
-                cmd = "<WriteAnalog|" + Output.ToString() + "|0>";
-                ArduinoSp.WriteLine(cmd);
+                foreach (var byteInput in ByteInputs)
+                {
+                    int Output = int.Parse(Regex.Match(byteInput.Label, @"\d+").Value);
+                    cmd = "<WriteAnalog|" + Output.ToString() + "|0>";
+                    ArduinoSp.WriteLine(cmd);
+                }
             }
+            catch(Exception)
+            { }
 
             foreach (var digitOutput in DigitOutputs)
             {
