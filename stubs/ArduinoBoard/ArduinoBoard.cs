@@ -1,6 +1,6 @@
 // Stand-in for an Arduino board running the DAQUino command firmware, which is not attached here.
 // socat is the serial cable: the node opens PORT, the board opens PORT.board beside it. The board
-// answers the firmware's protocol from its own pin table and keeps every command it received.
+// answers the firmware's protocol from its own pin table.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,7 +22,6 @@ namespace ArduinoBoard
         public ConcurrentDictionary<int, int> Digital { get; } = new ConcurrentDictionary<int, int>();
         public ConcurrentDictionary<int, int> Pwm { get; } = new ConcurrentDictionary<int, int>();
         public ConcurrentDictionary<int, int> Analog { get; } = new ConcurrentDictionary<int, int>();
-        public ConcurrentQueue<string> Commands { get; } = new ConcurrentQueue<string>();
 
         // A silent board takes no command and answers none, as one whose firmware has stopped.
         public bool Silent { get; set; }
@@ -64,7 +63,6 @@ namespace ArduinoBoard
 
         private string Answer(string command)
         {
-            Commands.Enqueue(command);
             log?.WriteLine(command);
             string[] parts = command.Trim('<', '>').Split('|');
             int Number(int i) => int.Parse(parts[i]);
