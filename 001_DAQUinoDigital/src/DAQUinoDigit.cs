@@ -54,7 +54,7 @@ namespace DAQUinoDigital
                 ArduinoSp.WriteLine(cmd);
                 string data = ArduinoSp.ReadLine();
                 // Only the exact reply "1\r" reads as high; anything else reads as low.
-                item.Value = data == ("1\r") ? true : false;
+                item.Value = data == "1\r";
                 cnt += 1;
             }
         }

@@ -30,8 +30,7 @@ namespace DAQUinoDigitAnalog
                 // for every ReadLine in Communicate.
                 ArduinoSp.ReadTimeout = 100;
                 ArduinoSp.WriteLine("<Echo|1>");
-                string buffer;
-                buffer = ArduinoSp.ReadLine();
+                string buffer = ArduinoSp.ReadLine();
                 // ReadLine splits on "\n", so a reply sent with "\r\n" arrives here with the "\r"
                 // still attached. The match must include it.
                 if (buffer == "1\r") return true;
@@ -69,14 +68,12 @@ namespace DAQUinoDigitAnalog
             foreach (var digitOutput in DigitOutputs)
             {
                 int Output = int.Parse(Regex.Match(digitOutput.Label, @"\d+").Value);
-                byte Dig_Read;
                 cmd = "<ReadDigital|" + Output.ToString() + ">";
                 ArduinoSp.WriteLine(cmd);
                 // Each read is a request followed by a blocking reply line. Replies must come back
                 // in the same order as the requests, one per request.
                 var pt = ArduinoSp.ReadLine();
-                Dig_Read = (byte)(pt == "1\r" ? 1 : 0);
-                digitOutput.Value = Dig_Read > 0;
+                digitOutput.Value = pt == "1\r";
             }
 
             foreach (var analogOutput in AnalogOutputs)
@@ -84,7 +81,6 @@ namespace DAQUinoDigitAnalog
                 int Output = int.Parse(Regex.Match(analogOutput.Label, @"\d+").Value);
                 if (analogOutput.IsLinked)
                 {
-                    int Analog_Read = 0;
                     cmd = "<ReadAnalog|" + Output.ToString() + ">";
                     ArduinoSp.WriteLine(cmd);
                     var pt = ArduinoSp.ReadLine();
@@ -93,7 +89,7 @@ namespace DAQUinoDigitAnalog
                     // precision, since integer division of 512 / 1023 alone would give 0. A reply
                     // above 1023 would overflow the byte cast, and a reply that is not a number
                     // throws out of Communicate.
-                    Analog_Read = int.Parse(pt) * 255 / 1023;
+                    int Analog_Read = int.Parse(pt) * 255 / 1023;
                     analogOutput.Value = (byte)Analog_Read;
                 }
             }
@@ -128,13 +124,11 @@ namespace DAQUinoDigitAnalog
 
             foreach (var digitOutput in DigitOutputs)
             {
-                int Output = int.Parse(Regex.Match(digitOutput.Label, @"\d+").Value);
                 digitOutput.Value = false;
             }
 
             foreach (var analogOutput in AnalogOutputs)
             {
-                int Output = int.Parse(Regex.Match(analogOutput.Label, @"\d+").Value);
                 analogOutput.Value = 0;
             }
         }
