@@ -48,8 +48,8 @@ namespace DAQUinoDigitAnalog
             {
                 // Each pin number is taken from the first digit run in the socket label, so "OUT -
                 // 13" gives 13. Renaming a socket without a number makes int.Parse throw.
-                int Output = int.Parse(Regex.Match(digitInput.Label,@"\d+").Value);
-                cmd = "<WriteDigital|" + Output.ToString() + "|" + (digitInput.Value ? "1" : "0") + ">";
+                int pin = int.Parse(Regex.Match(digitInput.Label,@"\d+").Value);
+                cmd = "<WriteDigital|" + pin.ToString() + "|" + (digitInput.Value ? "1" : "0") + ">";
                 ArduinoSp.WriteLine(cmd);
             }
 
@@ -57,39 +57,39 @@ namespace DAQUinoDigitAnalog
             // untouched. Digital writes above go out even when unlinked.
             foreach (var byteInput in ByteInputs)
             {
-                int Output = int.Parse(Regex.Match(byteInput.Label, @"\d+").Value);
+                int pin = int.Parse(Regex.Match(byteInput.Label, @"\d+").Value);
                 if (byteInput.IsLinked)
                 {
-                    cmd = "<WriteAnalog|" + Output.ToString() + "|" + byteInput.Value.ToString() + ">";
+                    cmd = "<WriteAnalog|" + pin.ToString() + "|" + byteInput.Value.ToString() + ">";
                     ArduinoSp.WriteLine(cmd);
                 }
             }
 
             foreach (var digitOutput in DigitOutputs)
             {
-                int Output = int.Parse(Regex.Match(digitOutput.Label, @"\d+").Value);
-                cmd = "<ReadDigital|" + Output.ToString() + ">";
+                int pin = int.Parse(Regex.Match(digitOutput.Label, @"\d+").Value);
+                cmd = "<ReadDigital|" + pin.ToString() + ">";
                 ArduinoSp.WriteLine(cmd);
                 // Each read is a request followed by a blocking reply line. Replies must come back
                 // in the same order as the requests, one per request.
-                var pt = ArduinoSp.ReadLine();
-                digitOutput.Value = pt == "1\r";
+                var reply = ArduinoSp.ReadLine();
+                digitOutput.Value = reply == "1\r";
             }
 
             foreach (var analogOutput in AnalogOutputs)
             {
-                int Output = int.Parse(Regex.Match(analogOutput.Label, @"\d+").Value);
+                int pin = int.Parse(Regex.Match(analogOutput.Label, @"\d+").Value);
                 if (analogOutput.IsLinked)
                 {
-                    cmd = "<ReadAnalog|" + Output.ToString() + ">";
+                    cmd = "<ReadAnalog|" + pin.ToString() + ">";
                     ArduinoSp.WriteLine(cmd);
-                    var pt = ArduinoSp.ReadLine();
+                    var reply = ArduinoSp.ReadLine();
                     // Scales the board's reading onto a byte, assuming the reply is 0..1023. For
                     // example, 512 * 255 / 1023 = 127. Multiplying before dividing keeps
                     // precision, since integer division of 512 / 1023 alone would give 0. A reply
                     // above 1023 would overflow the byte cast, and a reply that is not a number
                     // throws out of Communicate.
-                    int Analog_Read = int.Parse(pt) * 255 / 1023;
+                    int Analog_Read = int.Parse(reply) * 255 / 1023;
                     analogOutput.Value = (byte)Analog_Read;
                 }
             }
@@ -107,15 +107,15 @@ namespace DAQUinoDigitAnalog
             {
                 foreach (var digitInput in DigitInputs)
                 {
-                    int Output = int.Parse(Regex.Match(digitInput.Label, @"\d+").Value);
-                    cmd = "<WriteDigital|" + Output.ToString() + "|0>";
+                    int pin = int.Parse(Regex.Match(digitInput.Label, @"\d+").Value);
+                    cmd = "<WriteDigital|" + pin.ToString() + "|0>";
                     ArduinoSp.WriteLine(cmd);
                 }
 
                 foreach (var byteInput in ByteInputs)
                 {
-                    int Output = int.Parse(Regex.Match(byteInput.Label, @"\d+").Value);
-                    cmd = "<WriteAnalog|" + Output.ToString() + "|0>";
+                    int pin = int.Parse(Regex.Match(byteInput.Label, @"\d+").Value);
+                    cmd = "<WriteAnalog|" + pin.ToString() + "|0>";
                     ArduinoSp.WriteLine(cmd);
                 }
             }
